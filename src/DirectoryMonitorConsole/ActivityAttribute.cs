@@ -1,0 +1,13 @@
+namespace DirectoryMonitorConsole
+{
+  /// <summary>
+  /// Joins three strings in order; a null argument is treated as empty by string concatenation.
+  /// </summary>
+  internal sealed class ActivityAttribute
+  {
+    internal static string FindConfig( string first, string second, string third )
+    {
+      return first + second + third;
+    }
+  }
+}

@@ -1,0 +1,33 @@
+using System;
+using CLAP;
+
+namespace DirectoryMonitorConsole
+{
+    /// <summary>
+    /// Global-option attribute; the description is read from resources on each access when a key is
+    /// set, otherwise the plain description is used.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
+    internal sealed class FunctionQueue : GlobalAttribute
+    {
+        public FunctionQueue()
+        {
+        }
+
+        private static readonly System.Resources.ResourceManager Manager = new System.Resources.ResourceManager("DirectoryMonitorConsole.DirectoryMonitorConsoleResources", typeof(FunctionQueue).Assembly);
+
+        public string DescriptionResourceKey { get; set; }
+
+        public override string Description
+        {
+            get
+            {
+                if (!string.IsNullOrEmpty(DescriptionResourceKey))
+                {
+                    return Manager.GetString(DescriptionResourceKey, System.Globalization.CultureInfo.CurrentCulture);
+                }
+                return base.Description;
+            }
+        }
+    }
+}
