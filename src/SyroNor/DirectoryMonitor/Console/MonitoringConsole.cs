@@ -51,8 +51,8 @@ namespace SyroNor.DirectoryMonitor.Console
             eventsManager = new EventsManager(pathHelper, LocalDatabaseType.Console);
             monitorManager = new MonitorManager(pathHelper, new Action(ReloadMonitors), new Action(CheckAvailability));
             // The pipe address ends with the process path, so each install folder gets its own
-            // control endpoint and copies run from different folders do not collide.
-            controlHost = new MonitoringControlHost(@"net.pipe://localhost/DirectoryMonitor/Console/" + this.processPath, monitorManager);
+            // control endpoint, the one that ConsoleHelper.GetMonitorData asks a console at.
+            controlHost = new MonitoringControlHost(@"net.pipe://localhost/DirectoryMonitor/Control/" + MonitoringControlHostType.Console + @"?processPath=" + this.processPath, monitorManager);
             // The handler is attached here but the timer only runs once Start has loaded the
             // monitors.
             availabilityTimer.Elapsed += OnAvailabilityTimerElapsed;

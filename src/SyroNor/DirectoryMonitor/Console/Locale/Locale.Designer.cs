@@ -1,4 +1,4 @@
-namespace ConsoleHost {
+namespace SyroNor.DirectoryMonitor.Console.Locale {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
@@ -8,14 +8,14 @@ namespace ConsoleHost {
     // with the /str option, or rebuild your VS project.
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    internal sealed class LocalizedMessages {
+    internal sealed class Locale {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
         private static global::System.Globalization.CultureInfo resourceCulture;
         
         [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        internal LocalizedMessages() {
+        internal Locale() {
         }
         
         /// <summary>
@@ -25,7 +25,7 @@ namespace ConsoleHost {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SyroNorCore.DirectoryMonitor.Main.Properties.Resources", typeof(LocalizedMessages).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SyroNor.DirectoryMonitor.Console.Locale.Locale", typeof(Locale).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
@@ -175,6 +175,12 @@ namespace ConsoleHost {
         internal static string MODIFICATIONS {
             get {
                 return ResourceManager.GetString("MODIFICATIONS", resourceCulture);
+            }
+        }
+        
+        internal static string MONITORING_CONFIGURED {
+            get {
+                return ResourceManager.GetString("MONITORING_CONFIGURED", resourceCulture);
             }
         }
         
