@@ -100,7 +100,7 @@ namespace System.ServiceModel
                     }
                     catch (TimeoutException exception)
                     {
-                        throw new EndpointNotFoundException("There was no endpoint listening at " + address + ".", exception);
+                        throw new EndpointNotFoundException("Nothing listens at " + address + ".", exception);
                     }
 
                     try

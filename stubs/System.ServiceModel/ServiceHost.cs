@@ -11,7 +11,7 @@ namespace System.ServiceModel
     /// <summary>
     /// Answers the calls sent to its endpoints with one service instance.
     /// </summary>
-    public class ServiceHost : ICommunicationObject
+    public class ServiceHost
     {
         /// <summary>The service instance.</summary>
         private readonly object singletonInstance;
@@ -83,14 +83,6 @@ namespace System.ServiceModel
 
             listeners.ForEach(listener => listener.Join());
             listeners.Clear();
-        }
-
-        /// <summary>
-        /// Stops listening.
-        /// </summary>
-        public void Abort()
-        {
-            Close();
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace System.ServiceProcess
     public enum ServiceControllerStatus
     {
         /// <summary>The service is running.</summary>
-        Running = 4
+        Running
     }
 
     /// <summary>
