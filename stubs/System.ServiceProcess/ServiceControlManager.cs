@@ -89,7 +89,7 @@ namespace System.ServiceProcess
         /// </summary>
         /// <param name="serviceName">The service name.</param>
         /// <returns>Its commands.</returns>
-        internal static List<int> Open(string serviceName)
+        private static List<int> Open(string serviceName)
         {
             List<int> commands;
 
