@@ -6,7 +6,6 @@ namespace SyroNor.DirectoryMonitor.Console.Tests
     using System.IO;
     using System.Linq;
     using System.Reflection;
-    using SyroNor.Core.Monitoring;
     using SyroNor.Core.Plugin;
     using SyroNor.DirectoryMonitor.Common;
     using Xunit;
