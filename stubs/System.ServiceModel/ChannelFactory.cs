@@ -76,7 +76,7 @@ namespace System.ServiceModel
 
                 try
                 {
-                    return new ReturnMessage(Send((MethodInfo)call.MethodBase, call.Args), null, 0, call.LogicalCallContext, call);
+                    return new ReturnMessage(Send((MethodInfo)call.MethodBase), null, 0, call.LogicalCallContext, call);
                 }
                 catch (Exception exception)
                 {
@@ -88,9 +88,8 @@ namespace System.ServiceModel
             /// Connects to the endpoint's pipe, sends the call and reads the reply.
             /// </summary>
             /// <param name="method">The operation.</param>
-            /// <param name="args">Its arguments.</param>
             /// <returns>The result.</returns>
-            private object Send(MethodInfo method, object[] args)
+            private object Send(MethodInfo method)
             {
                 using (var pipe = new NamedPipeClientStream(".", PipeProtocol.GetPipeName(address), PipeDirection.InOut))
                 {
@@ -107,15 +106,8 @@ namespace System.ServiceModel
                     {
                         var writer = new BinaryWriter(pipe);
                         var reader = new BinaryReader(pipe);
-                        var parameters = method.GetParameters();
 
                         writer.Write(method.Name);
-
-                        for (var i = 0; i < parameters.Length; i++)
-                        {
-                            PipeProtocol.WriteValue(writer, parameters[i].ParameterType, args[i]);
-                        }
-
                         writer.Flush();
 
                         if (!reader.ReadBoolean())
@@ -123,7 +115,7 @@ namespace System.ServiceModel
                             throw new CommunicationException(reader.ReadString(), null);
                         }
 
-                        return method.ReturnType == typeof(void) ? null : PipeProtocol.ReadValue(reader, method.ReturnType);
+                        return PipeProtocol.ReadValue(reader, method.ReturnType);
                     }
                     catch (IOException exception)
                     {

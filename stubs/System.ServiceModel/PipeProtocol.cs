@@ -9,9 +9,9 @@ namespace System.ServiceModel
     using System.Text;
 
     /// <summary>
-    /// The wire format shared by the channels and the service host. A request is the operation
-    /// name and its arguments; a reply is a success flag, then the result or the error message.
-    /// Each value travels as its length and its data contract XML.
+    /// The wire format shared by the channels and the service host. A request is the name of an
+    /// operation, which takes no arguments; a reply is a success flag, then the result or the error
+    /// message. A result travels as its length and its data contract XML.
     /// </summary>
     internal static class PipeProtocol
     {

@@ -131,27 +131,11 @@ namespace System.ServiceModel
             var reader = new BinaryReader(pipe);
             var writer = new BinaryWriter(pipe);
             var method = contract.GetMethod(reader.ReadString());
-
-            if (method == null || !method.IsDefined(typeof(OperationContractAttribute), false))
-            {
-                writer.Write(false);
-                writer.Write("The contract " + contract + " has no such operation.");
-                return;
-            }
-
-            var parameters = method.GetParameters();
-            var args = new object[parameters.Length];
-
-            for (var i = 0; i < parameters.Length; i++)
-            {
-                args[i] = PipeProtocol.ReadValue(reader, parameters[i].ParameterType);
-            }
-
             object result;
 
             try
             {
-                result = method.Invoke(singletonInstance, args);
+                result = method.Invoke(singletonInstance, null);
             }
             catch (TargetInvocationException exception)
             {
@@ -161,12 +145,7 @@ namespace System.ServiceModel
             }
 
             writer.Write(true);
-
-            if (method.ReturnType != typeof(void))
-            {
-                PipeProtocol.WriteValue(writer, method.ReturnType, result);
-            }
-
+            PipeProtocol.WriteValue(writer, method.ReturnType, result);
             writer.Flush();
         }
     }

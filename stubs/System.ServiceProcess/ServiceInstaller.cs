@@ -3,7 +3,6 @@
 namespace System.ServiceProcess
 {
     using System.Collections;
-    using System.Configuration.Install;
 
     /// <summary>
     /// Installs and uninstalls a service.
@@ -14,11 +13,6 @@ namespace System.ServiceProcess
         /// Gets or sets the service name.
         /// </summary>
         public string ServiceName { get; set; }
-
-        /// <summary>
-        /// Gets or sets the context the installer logs to.
-        /// </summary>
-        public InstallContext Context { get; set; }
 
         /// <summary>
         /// Removes the service.

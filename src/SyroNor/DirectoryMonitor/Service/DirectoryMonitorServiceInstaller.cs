@@ -2,7 +2,6 @@ namespace SyroNor.DirectoryMonitor.Service
 {
     using System.Collections;
     using System.ComponentModel;
-    using System.Configuration.Install;
     using System.Globalization;
     using System.ServiceProcess;
 
@@ -18,7 +17,7 @@ namespace SyroNor.DirectoryMonitor.Service
         /// <param name="message">What the uninstall did.</param>
         internal static void Uninstall(string serviceName, out string message)
         {
-            var installer = new ServiceInstaller { ServiceName = serviceName, Context = new InstallContext() };
+            var installer = new ServiceInstaller { ServiceName = serviceName };
 
             try
             {
