@@ -89,9 +89,8 @@ namespace A
             var startMonitoringSession = Stopwatch.StartNew();
             try
             {
-                // Passing false only loads and lists the monitors; StartMonitor is not called from
-                // here.
-                this.LoadMonitors(false);
+                // Passing true loads, lists and starts the monitors.
+                this.LoadMonitors(true);
                 controlHost.StartControlHost();
                 availabilityTimer.Start();
             }
@@ -226,12 +225,15 @@ namespace A
         private void OnPluginError(object sender, PluginErrorEventArgs args)
         {
             Log.Error(args.Error, "Caught plugin error.{0}", new object[] { Environment.NewLine });
-            Console.ForegroundColor = ConsoleColor.Red;
-            Console.WriteLine(XMD.PLUGIN_ERROR);
-            Console.ResetColor();
-            // Prints right after the red label so the message appears as "label:message". This
-            // method does not take the console lock.
-            Console.WriteLine(string.Format(CultureInfo.CurrentCulture, ":{0}", args.Error.Message));
+            lock (QDD.s)
+            {
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.Write(XMD.PLUGIN_ERROR);
+                Console.ResetColor();
+                // Prints right after the red label so the message appears as "label:message", under
+                // the same console lock as event output.
+                Console.WriteLine(string.Format(CultureInfo.CurrentCulture, ":{0}", args.Error.Message));
+            }
         }
 
         /// <summary>
@@ -271,8 +273,8 @@ namespace A
         /// </summary>
         internal static bool HandleInstalledService(string serviceName)
         {
-            // Arguments after the executable name are joined with newlines for the relaunch.
-            var commandLineArguments = string.Join(Environment.NewLine, Environment.GetCommandLineArgs().Skip(1).ToArray());
+            // Arguments after the executable name are quoted and joined with spaces for the relaunch.
+            var commandLineArguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(UacHelper.QuoteArgument).ToArray());
             try
             {
                 if (ServiceHelper.ServiceExists(serviceName))
@@ -291,7 +293,7 @@ namespace A
             }
             catch (InvalidOperationException ex)
             {
-                Log.Error("Error attempting to get service controller for service \"{0}\"", new object[] { ex });
+                Log.Error(ex, "Error attempting to get service controller for service \"{0}\"", new object[] { serviceName });
                 // If the service controller can't be reached, an elevated process uninstalls the
                 // service; otherwise the process restarts elevated so it can do so.
                 if (UacHelper.IsProcessElevated())

@@ -16,7 +16,7 @@ namespace A
         /// The resource base name and the assembly must match the embedded Strings resource, or
         /// GetString throws MissingManifestResourceException.
         /// </summary>
-        private static readonly ResourceManager Manager = new ResourceManager("DirectoryMonitor::resources/Strings.resources", typeof(DirectoryMonitorInstaller).Assembly);
+        private static readonly ResourceManager Manager = new ResourceManager("SyroNor.DirectoryMonitor.Resources.Strings", typeof(DirectoryMonitorInstaller).Assembly);
         private readonly string description = string.Empty;
 
         public LocalizedDescriptionAttribute(string resourceKey)
@@ -35,7 +35,7 @@ namespace A
     [AttributeUsage(AttributeTargets.All, AllowMultiple = false)]
     internal sealed class LocalizedVerbAttribute : VerbAttribute
     {
-        private static readonly ResourceManager Manager = new ResourceManager("DirectoryMonitor::resources/Strings.resources", typeof(DirectoryMonitorInstaller).Assembly);
+        private static readonly ResourceManager Manager = new ResourceManager("SyroNor.DirectoryMonitor.Resources.Strings", typeof(DirectoryMonitorInstaller).Assembly);
         public string DescriptionResourceKey { get; set; }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace A
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
     internal sealed class LocalizedGlobalAttribute : GlobalAttribute
     {
-        private static readonly ResourceManager Manager = new ResourceManager("DirectoryMonitor::resources/Strings.resources", typeof(DirectoryMonitorInstaller).Assembly);
+        private static readonly ResourceManager Manager = new ResourceManager("SyroNor.DirectoryMonitor.Resources.Strings", typeof(DirectoryMonitorInstaller).Assembly);
         public string DescriptionResourceKey { get; set; }
 
         public override string Description

@@ -24,9 +24,9 @@ namespace A
         /// <returns><c>true</c> if an installation step was performed; otherwise, <c>false</c>.</returns>
         internal static bool HandleInstall(string serviceName)
         {
-            // The current arguments without the executable path, handed on so an elevated restart
-            // does the same work again.
-            string serviceArguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1));
+            // The current arguments without the executable path, quoted and handed on so an elevated
+            // restart does the same work again.
+            string serviceArguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(UacHelper.QuoteArgument));
 
             try
             {
@@ -49,7 +49,7 @@ namespace A
             {
                 // Only InvalidOperationException from the service check comes here; any other
                 // exception goes up to the caller.
-                Log.Error("Unexpected error. The ServiceHelper.ServiceExists call failed, a manual uninstall may be required.", exception);
+                Log.Error(exception, "Unexpected error. The ServiceHelper.ServiceExists call failed, a manual uninstall may be required.");
 
                 // Uninstalling needs administrator rights, so a process without them only starts
                 // an elevated copy, which takes this path again.

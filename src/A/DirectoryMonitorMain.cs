@@ -222,7 +222,7 @@ Operating System    : {4}
 
                 // A plug-in type load failure is logged without rethrowing, so the monitors that
                 // did load are still counted and started.
-                Log.Error(exception, "Error loading monitor plugins.", stringBuilder.ToString());
+                Log.Error(exception, "Error loading monitor plugins. {0}", stringBuilder.ToString());
             }
 
             Log.Info(@"{0} monitors loaded from directory '{1}'.
@@ -292,14 +292,17 @@ Operating System    : {4}
         {
             Log.Error(e.Error, "An error occurred loading a monitor plugin DLL.");
 
-            // This colour change is made without Program.ConsoleLock, so it can mix with output
+            // This colour change is made under Program.ConsoleLock, so it cannot mix with output
             // from monitor events on other threads.
-            Console.ForegroundColor = ConsoleColor.Red;
+            lock (Program.ConsoleLock)
+            {
+                Console.ForegroundColor = ConsoleColor.Red;
 
-            Console.WriteLine(Resources.PLUGIN_ERROR);
+                Console.WriteLine(Resources.PLUGIN_ERROR);
 
-            Console.ResetColor();
-            Console.WriteLine("  " + e.Error.Message);
+                Console.ResetColor();
+                Console.WriteLine("  " + e.Error.Message);
+            }
         }
 
         /// <summary>

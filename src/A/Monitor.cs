@@ -143,8 +143,8 @@ namespace A
         }
 
         /// <summary>
-        /// In service mode the host, the heartbeat timer and the manager are disposed without being
-        /// started. The events manager is left alive.
+        /// Stops what InteractiveMonitor started: the host, the heartbeat timer and the manager are
+        /// disposed. The events manager is left alive.
         /// </summary>
         public void ServiceMonitor()
         {
@@ -201,7 +201,7 @@ namespace A
                     }
                 }
 
-                SyroNor.Core.Logging.Log.Error(refTypeLoadEx, "A reflection exception has occured loading plugins from '{0}'. Detail: {1}.", new object[] { sb.ToString() });
+                SyroNor.Core.Logging.Log.Error(refTypeLoadEx, "A reflection exception has occured loading plugins from '{0}'. Detail: {1}.", new object[] { _pathHelper.MonitoringSettingsFile, sb.ToString() });
             }
 
             Log.Info(
@@ -290,10 +290,13 @@ namespace A
             // Plugin runtime errors are logged and shown, but they are not rethrown, so monitoring
             // continues.
             Log.Error(e.Error, "Exception raised at runtime in a loaded plugin DLL. Detail: {0}.", new object[1]);
-            Console.ForegroundColor = ConsoleColor.DarkRed;
-            Console.WriteLine(ZTL.PLUGIN_ERROR);
-            Console.ResetColor();
-            Console.WriteLine(string.Concat(SyroNor.DirectoryMonitor.Resources.Strings.LogLevelSuffix, e.Error.Message));
+            lock (PTL.w)
+            {
+                Console.ForegroundColor = ConsoleColor.DarkRed;
+                Console.WriteLine(ZTL.PLUGIN_ERROR);
+                Console.ResetColor();
+                Console.WriteLine(string.Concat(SyroNor.DirectoryMonitor.Resources.Strings.LogLevelSuffix, e.Error.Message));
+            }
         }
 
         private void LoadMonitorsCompleted()
@@ -302,8 +305,8 @@ namespace A
         }
 
         /// <summary>
-        /// A completed availability check runs the check again at once instead of waiting for the
-        /// next timer tick.
+        /// The manager calls this after a monitor has failed, so the availability check runs at once
+        /// instead of waiting for the next timer tick.
         /// </summary>
         private void CheckAvailabilityCompleted()
         {

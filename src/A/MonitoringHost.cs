@@ -235,10 +235,13 @@ namespace A
         void OnPluginError(object sender, PluginErrorEventArgs e)
         {
             Log.Error(e.Error, VUN.T(621), CUN.T(BUN.T(132)));
-            Console.ForegroundColor = (ConsoleColor)BUN.T(136);
-            Console.WriteLine(PON.PLUGIN_ERROR);
-            Console.ResetColor();
-            Console.WriteLine(IUN.T(VUN.T(690), e.Error.Message));
+            lock (Program.ConsoleLock)
+            {
+                Console.ForegroundColor = (ConsoleColor)BUN.T(136);
+                Console.WriteLine(PON.PLUGIN_ERROR);
+                Console.ResetColor();
+                Console.WriteLine(IUN.T(VUN.T(690), e.Error.Message));
+            }
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace A
         internal static bool TryRestartElevated(string serviceName)
         {
             string[] args = Environment.GetCommandLineArgs().Skip(1).ToArray<string>();
-            string argsJoined = string.Join(" ", args);
+            string argsJoined = string.Join(" ", args.Select(UacHelper.QuoteArgument));
 
             try
             {
@@ -42,7 +42,7 @@ namespace A
             }
             catch (InvalidOperationException ex)
             {
-                Log.Error("A problem was encountered attempting to determine whether a service called '{0}' could be started. If the service was possibly registered for a previous version of this product, and then the product was uninstalled, the service may have been left in place, in which case it should be removed manually. Detail: {0}.", new object[] { ex });
+                Log.Error("A problem was encountered attempting to determine whether a service called '{0}' could be started. If the service was possibly registered for a previous version of this product, and then the product was uninstalled, the service may have been left in place, in which case it should be removed manually. Detail: {1}.", new object[] { serviceName, ex });
 
                 // When already elevated, a broken service registration is removed and false is
                 // returned. Otherwise the process relaunches elevated so that it can remove it.

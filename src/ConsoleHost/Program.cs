@@ -267,10 +267,13 @@ namespace ConsoleHost
 		{
 			e.PluginException.LogException(Resources.UnableToLoadMonitorLogCategory);
 
-			Console.ForegroundColor = ConsoleColor.DarkRed;
-			Console.WriteLine(System.Environment.StackTrace);
-			Console.ResetColor();
-			Console.WriteLine(Resources.LocationFormat, e.PluginException.Message);
+			lock(Program.SyncRoot)
+			{
+				Console.ForegroundColor = ConsoleColor.DarkRed;
+				Console.WriteLine(System.Environment.StackTrace);
+				Console.ResetColor();
+				Console.WriteLine(Resources.LocationFormat, e.PluginException.Message);
+			}
 		}
 
 		void OnEnumerateFileSystemError()

@@ -16,10 +16,11 @@ namespace DirectoryMonitorConsole
         }
 
         /// <summary>
-        /// This is the flat mscoree export of strong-name verification. The two flags are
-        /// marshalled as single bytes to match the native BOOLEAN parameters.
+        /// This is the flat mscoree export of strong-name verification. The two flags and the
+        /// result are marshalled as single bytes to match the native BOOLEAN type.
         /// </summary>
         [DllImport("mscoree.dll", EntryPoint = "StrongNameSignatureVerificationEx", CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
         internal static extern bool ExtractActivator(string filePath, [MarshalAs(UnmanagedType.U1)] bool forceVerification, [MarshalAs(UnmanagedType.U1)] ref bool wasVerified);
         internal static void ResolveAssembly()
         {

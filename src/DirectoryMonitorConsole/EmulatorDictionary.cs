@@ -75,9 +75,9 @@ namespace DirectoryMonitorConsole
                 "DaVinci Developer {0} initialized to monitor solutions inside: {1}" + Environment.NewLine
                 + " in {2} ({3})" + Environment.NewLine
                 + "OS: {4}" + Environment.NewLine,
-                stopwatch.Elapsed.TotalSeconds,
-                rootPath,
                 Assembly.GetEntryAssembly().GetName().Version.ToString(),
+                rootPath,
+                stopwatch.Elapsed.TotalSeconds,
                 Environment.Is64BitProcess ? "x64" : "x86",
                 Environment.OSVersion.VersionString,
                 Environment.NewLine);
@@ -298,7 +298,7 @@ namespace DirectoryMonitorConsole
             {
                 Log.Warn(
                     "Monitoring service is already running for {0}. {1} seconds will be required before restarting.",
-                    monitor.PathToMonitor, -120);
+                    monitor.PathToMonitor, 120);
             }
         }
     }

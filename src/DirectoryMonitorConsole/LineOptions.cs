@@ -197,7 +197,7 @@ namespace DirectoryMonitorConsole
             Console.ForegroundColor = ConsoleColor.Red;
             Console.WriteLine(BitmapSettings.PLUGIN_ERROR);
             Console.ResetColor();
-            Console.WriteLine(XmlFileSettings.GenerateCondition("{0}|{1}", e.Error.Message));
+            Console.WriteLine("{0}", e.Error.Message);
         }
 
         private void ReloadMonitors()

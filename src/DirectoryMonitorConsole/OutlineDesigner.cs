@@ -24,9 +24,9 @@ namespace DirectoryMonitorConsole
         /// </summary>
         internal static bool LaunchService(string serviceName)
         {
-            // The original arguments, minus the executable path, are forwarded to the elevated
-            // relaunch.
-            string arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1));
+            // The original arguments, minus the executable path, are forwarded quoted to the
+            // elevated relaunch.
+            string arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(UacHelper.QuoteArgument));
 
             try
             {
@@ -233,7 +233,7 @@ namespace DirectoryMonitorConsole
 
             Console.ResetColor();
 
-            Console.WriteLine("{0}" + Environment.NewLine, e.Message);
+            Console.WriteLine(": {0}", e.Message);
            }
             finally
             {

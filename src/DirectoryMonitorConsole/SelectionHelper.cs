@@ -11,9 +11,10 @@ namespace DirectoryMonitorConsole
     {
         /// <summary>
         /// Declares the legacy mscoree export of strong-name verification. The U1 marshalling makes
-        /// each bool cross as a single byte.
+        /// each bool, and the result, cross as a single byte.
         /// </summary>
         [DllImport("mscoree.dll", CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
         internal static extern bool StrongNameSignatureVerificationEx(String wszFilePath,
             [MarshalAs(UnmanagedType.U1)] bool fForceVerification,
             [MarshalAs(UnmanagedType.U1)] ref bool pfWasVerified);
@@ -114,7 +115,7 @@ namespace DirectoryMonitorConsole
                             // than publicKeys fails through IndexOutOfRange. A null token from an
                             // unsigned assembly fails through NullReferenceException, and both end
                             // in the same validation failure.
-                            for (int i = 0; i < publicKeys.Length; i += 2)
+                            for (int i = 0; i < publicKeys.Length; i++)
                             {
                                 if (publicKeys[i] != pktoken[i])
                                     throw new Exception("Public Key mistmatch");

@@ -6,10 +6,11 @@ using System.Text;
 namespace DirectoryMonitorConsole {
   internal sealed partial class SymbolSerializer {
     /// <summary>
-    /// Imported from mscoree under its export name; both flags are single bytes, so they are
-    /// marshalled as U1 and not as 4-byte BOOLs.
+    /// Imported from mscoree under its export name; both flags and the result are single bytes,
+    /// so they are marshalled as U1 and not as 4-byte BOOLs.
     /// </summary>
     [DllImport("mscoree.dll", EntryPoint = "StrongNameSignatureVerificationEx", CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.U1)]
     internal static extern bool DeployForm(string filePath, [MarshalAs(UnmanagedType.U1)] bool forceVerification, [MarshalAs(UnmanagedType.U1)] ref bool wasVerified);
 
     /// <summary>

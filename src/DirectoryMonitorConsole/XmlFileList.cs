@@ -23,8 +23,9 @@ namespace DirectoryMonitorConsole
         /// </summary>
         internal static bool GenerateCondition(string serviceName)
         {
-            // Arguments are re-joined so an elevated restart can repeat the same command line.
-            var arguments = string.Join(": ", Environment.GetCommandLineArgs().Skip(1));
+            // Arguments are quoted and re-joined so an elevated restart can repeat the same command
+            // line.
+            var arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(UacHelper.QuoteArgument));
 
             try
             {
@@ -64,7 +65,7 @@ namespace DirectoryMonitorConsole
                 }
             }
 
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -187,7 +188,7 @@ namespace DirectoryMonitorConsole
 
                 Console.Write(e.Level.ToString().ToUpperInvariant());
                 Console.ResetColor();
-                Console.WriteLine(XmlFileSettings.GenerateCondition("{0}|{1}", e.Message));
+                Console.WriteLine(": {0}", e.Message);
             }
         }
 

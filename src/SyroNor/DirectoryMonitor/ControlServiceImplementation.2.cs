@@ -96,7 +96,7 @@ namespace SyroNor.DirectoryMonitor
                     var namedPipeClosedServiceEndpoint = factory.CreateChannel(
                                 new EndpointAddress(
                                     string.Format(
-                                        "*;{0};{1};net.pipe://localhost/{2}",
+                                        "net.pipe://localhost/{0}/{1}/{2}",
                                         "monitor",
                                         MonitoringControlHostType.NamedPipeClosed,
                                         service)));
@@ -104,7 +104,7 @@ namespace SyroNor.DirectoryMonitor
                     var namedPipeClientUserServiceEndpoint = factory.CreateChannel(
                                 new EndpointAddress(
                                     string.Format(
-                                        "*;{0};{1};net.pipe://localhost/{2}",
+                                        "net.pipe://localhost/{0}/{1}/{2}",
                                         "monitor",
                                         MonitoringControlHostType.NamedPipeClientUser,
                                         service)));
@@ -112,7 +112,7 @@ namespace SyroNor.DirectoryMonitor
                     var namedPipeServiceEndpoint = factory.CreateChannel(
                                 new EndpointAddress(
                                     string.Format(
-                                        "*;{0};{1};net.pipe://localhost/{2}",
+                                        "net.pipe://localhost/{0}/{1}/{2}",
                                         "monitor",
                                         MonitoringControlHostType.NamedPipe,
                                         service)));

@@ -19,9 +19,9 @@ namespace SyroNor.DirectoryMonitor
         /// <returns>True if the request was handled. Otherwise, returns false.</returns>
         internal static bool EnsureElevatedIfManagingService(string service)
         {
-            // Arguments are rejoined with single spaces, so any argument that contained spaces
-            // loses its quoting when the process restarts elevated.
-            var arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1));
+            // Arguments are quoted and rejoined with single spaces, so an argument that contains
+            // spaces reaches the elevated process whole.
+            var arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(UacHelper.QuoteArgument));
 
             try
             {
@@ -44,7 +44,7 @@ namespace SyroNor.DirectoryMonitor
             {
                 // An InvalidOperationException from the service helpers falls through to the
                 // uninstall or first-elevation path below.
-                Log.Error("Unable to contact service.", ex);
+                Log.Error(ex, "Unable to contact service.");
 
                 // An elevated process that still cannot reach the service uninstalls it and
                 // reports the request as handled.

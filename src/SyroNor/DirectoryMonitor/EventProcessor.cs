@@ -306,12 +306,15 @@ namespace SyroNor.DirectoryMonitor
         {
             Log.Error(e.Error, "An error occured in loading, or being passed a plugin.");
 
-            // Colour changes here are made without the console lock, so they can interleave with
+            // Colour changes here are made under the console lock, so they cannot interleave with
             // other console output.
-            Console.ForegroundColor = ConsoleColor.Red;
-            Console.WriteLine(Strings.PLUGIN_ERROR);
-            Console.ResetColor();
-            Console.WriteLine("Error: {0}", e.Error.Message);
+            lock (Program.ConsoleSyncRoot)
+            {
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.WriteLine(Strings.PLUGIN_ERROR);
+                Console.ResetColor();
+                Console.WriteLine("Error: {0}", e.Error.Message);
+            }
         }
 
         private void OnAddUnlockKeys()

@@ -2,6 +2,7 @@ namespace SyroNor.Utility
 {
     using System.Diagnostics;
     using System.Security.Principal;
+    using System.Text.RegularExpressions;
 
     /// <summary>
     /// Tells whether the process runs elevated and restarts it elevated.
@@ -35,6 +36,17 @@ namespace SyroNor.Utility
             Process.Start(new ProcessStartInfo(typeof(UacHelper).Assembly.Location, arguments) { UseShellExecute = true, Verb = "runas" });
 
             return true;
+        }
+
+        /// <summary>
+        /// Quotes one command-line argument so that the new process reads it back whole: backslashes
+        /// before a quote or at the end are doubled and each quote is escaped.
+        /// </summary>
+        /// <param name="argument">The argument.</param>
+        /// <returns>The argument in quotes.</returns>
+        internal static string QuoteArgument(string argument)
+        {
+            return "\"" + Regex.Replace(Regex.Replace(argument, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
     }
 }

@@ -24,9 +24,9 @@ namespace SyroNor.DirectoryMonitor.Console
         /// <returns><c>true</c> if the installed service was contacted; otherwise, <c>false</c>.</returns>
         internal static bool RequiresElevatedRestart(string serviceName)
         {
-            // The original arguments, minus the executable path, are passed on so an elevated
-            // restart repeats the same command.
-            var arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1));
+            // The original arguments, minus the executable path, are passed on quoted so an
+            // elevated restart repeats the same command.
+            var arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(UacHelper.QuoteArgument));
 
             try
             {
@@ -50,7 +50,7 @@ namespace SyroNor.DirectoryMonitor.Console
             {
                 // InvalidOperationException while querying the service is taken to mean a broken
                 // service install.
-                Log.Error("An error occured while obtaining the status of service {Service}. If requested, the service will be uninstalled.", exception);
+                Log.Error(exception, "An error occured while obtaining the status of service {Service}. If requested, the service will be uninstalled.", serviceName);
 
                 // Only an elevated process uninstalls; otherwise it restarts elevated so the next
                 // run can.

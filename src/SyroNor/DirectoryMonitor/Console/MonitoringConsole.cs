@@ -195,7 +195,7 @@ namespace SyroNor.DirectoryMonitor.Console
                     builder.AppendLine(loaderException.ToString());
                 }
 
-                Log.Error(exception, @"Monitor load exception.", builder.ToString());
+                Log.Error(exception, @"Monitor load exception. {LoaderExceptions}", builder.ToString());
             }
 
             // This runs whether or not loading threw, so a failed load logs the count of whatever
@@ -296,13 +296,16 @@ namespace SyroNor.DirectoryMonitor.Console
         {
             Log.Error(e.Error, "Plugin Error.");
 
-            // This writes outside the console lock, so its colours can mix with event or log
-            // output from other threads.
-            Console.ForegroundColor = ConsoleColor.Red;
-            Console.WriteLine(Locale.Locale.PLUGIN_ERROR);
+            // The shared console lock keeps its colours from mixing with event or log output from
+            // other threads.
+            lock (Program.ConsoleLock)
+            {
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.WriteLine(Locale.Locale.PLUGIN_ERROR);
 
-            Console.ResetColor();
-            Console.WriteLine(@"  " + e.Error.Message);
+                Console.ResetColor();
+                Console.WriteLine(@"  " + e.Error.Message);
+            }
         }
 
         /// <summary>
