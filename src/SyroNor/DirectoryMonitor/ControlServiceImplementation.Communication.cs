@@ -82,7 +82,7 @@ namespace SyroNor.DirectoryMonitor
         /// Returns null when none of the three endpoints answers a ping, or when the exchange fails
         /// with a swallowed communication or timeout error.
         /// </summary>
-        internal static IEnumerable<MonitoringControlData> SendUnknownVerbToControlService(string service)
+        internal static IEnumerable<MonitoringControlData> GetMonitorData(string service)
         {
             IMonitoringControlService controlService = null;
             IEnumerable<MonitoringControlData> data = null;
