@@ -8,13 +8,13 @@ namespace DirectoryMonitorConsole
     /// set, otherwise the plain description is used.
     /// </summary>
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
-    internal sealed class FunctionQueue : GlobalAttribute
+    internal sealed class LocalizedGlobalAttribute : GlobalAttribute
     {
-        public FunctionQueue()
+        public LocalizedGlobalAttribute()
         {
         }
 
-        private static readonly System.Resources.ResourceManager Manager = new System.Resources.ResourceManager("DirectoryMonitorConsole.DirectoryMonitorConsoleResources", typeof(FunctionQueue).Assembly);
+        private static readonly System.Resources.ResourceManager Manager = new System.Resources.ResourceManager("DirectoryMonitorConsole.DirectoryMonitorConsoleResources", typeof(LocalizedGlobalAttribute).Assembly);
 
         public string DescriptionResourceKey { get; set; }
 

@@ -7,10 +7,10 @@ namespace DirectoryMonitorConsole
     /// Provides a programmer-friendly shorthand for the long name DescriptionAttribute.
     /// </summary>
     [AttributeUsage(AttributeTargets.Parameter, AllowMultiple = false)]
-    internal sealed class PartitionList : CLAP.DescriptionAttribute
+    internal sealed class LocalizedDescriptionAttribute : CLAP.DescriptionAttribute
     {
         /// <param name="descriptionKey">The text of this property's description.</param>
-        public PartitionList(string descriptionKey) : base(descriptionKey)
+        public LocalizedDescriptionAttribute(string descriptionKey) : base(descriptionKey)
         {
             description = Manager.GetString(descriptionKey, System.Globalization.CultureInfo.CurrentCulture);
         }
@@ -19,7 +19,7 @@ namespace DirectoryMonitorConsole
         /// Declared after the constructor, but static fields are initialised before any instance
         /// constructor runs.
         /// </summary>
-        private static readonly System.Resources.ResourceManager Manager = new System.Resources.ResourceManager("DirectoryMonitorConsole.DirectoryMonitorConsoleResources", typeof(PartitionList).Assembly);
+        private static readonly System.Resources.ResourceManager Manager = new System.Resources.ResourceManager("DirectoryMonitorConsole.DirectoryMonitorConsoleResources", typeof(LocalizedDescriptionAttribute).Assembly);
 
         private readonly string description = string.Empty;
 

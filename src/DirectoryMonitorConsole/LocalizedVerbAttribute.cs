@@ -8,13 +8,13 @@ namespace DirectoryMonitorConsole
     /// Verb attribute whose description may come from the shared resources by key.
     /// </summary>
     [AttributeUsage(AttributeTargets.All, AllowMultiple = false)]
-    internal sealed class RegistrySerializer : CLAP.VerbAttribute
+    internal sealed class LocalizedVerbAttribute : CLAP.VerbAttribute
     {
-        public RegistrySerializer()
+        public LocalizedVerbAttribute()
         {
         }
 
-        private static readonly System.Resources.ResourceManager Manager = new System.Resources.ResourceManager("DirectoryMonitorConsole.DirectoryMonitorConsoleResources", typeof(RegistrySerializer).Assembly);
+        private static readonly System.Resources.ResourceManager Manager = new System.Resources.ResourceManager("DirectoryMonitorConsole.DirectoryMonitorConsoleResources", typeof(LocalizedVerbAttribute).Assembly);
 
         public string DescriptionResourceKey { get; set; }
 
