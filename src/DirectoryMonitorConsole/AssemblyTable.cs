@@ -87,7 +87,7 @@ namespace DirectoryMonitorConsole
         /// Loads the monitors, opens the control endpoint and starts the availability timer, in
         /// that order. Any failure is logged as fatal and rethrown to the caller.
         /// </summary>
-        public void DeployForm()
+        public void Start()
         {
             Log.Info(FormResolver.DeployForm(1));
             Stopwatch stopwatch = Stopwatch.StartNew();
@@ -120,7 +120,7 @@ namespace DirectoryMonitorConsole
         /// Stops the host without disposing the events manager. Any failure is logged as fatal and
         /// rethrown.
         /// </summary>
-        public void ReduceOutline()
+        public void Stop()
         {
             Log.Info(FormResolver.DeployForm(271));
             try

@@ -51,7 +51,7 @@ namespace DirectoryMonitorConsole
         /// Any failure is logged as fatal and rethrown, so the caller must treat the host as
         /// unusable.
         /// </summary>
-        public void FindConfig()
+        public void Start()
         {
             Log.Info("Initializing DaVinci Developer.");
             Stopwatch stopwatch = Stopwatch.StartNew();
@@ -87,7 +87,7 @@ namespace DirectoryMonitorConsole
         /// Shuts down the control host, timer and monitors but leaves the events store open.
         /// Dispose may later call Dispose on these same objects a second time.
         /// </summary>
-        public void LoadPlugin()
+        public void Stop()
         {
             Log.Info("Stopping DaVinci services...");
 

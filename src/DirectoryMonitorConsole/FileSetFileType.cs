@@ -18,7 +18,7 @@ namespace DirectoryMonitorConsole
         /// Returns whether this process restarted elevated. When the restart succeeds, the service
         /// gets a command and a heartbeat is started.
         /// </summary>
-        internal static bool ExtractActivator(string serviceName)
+        internal static bool RequiresElevatedRestart(string serviceName)
             {
             // The arguments for restart elevated.
             var arguments = string.Join(ToolboxLoaderFileType.ExtractActivator(543), Environment.GetCommandLineArgs().Skip(CommandTreeFileType.ExtractActivator(176)));
@@ -71,7 +71,7 @@ namespace DirectoryMonitorConsole
         /// Returns false when no proxy was given or the endpoint was not found. Other exceptions
         /// from Ping are not caught and reach the caller.
         /// </summary>
-        internal static bool ExtractActivator(IMonitoringControlService monitoringControlManager, MonitoringControlHostType controlHost)
+        internal static bool IsResponsive(IMonitoringControlService monitoringControlManager, MonitoringControlHostType controlHost)
             {
             if (monitoringControlManager != null)
                 {
@@ -92,7 +92,7 @@ namespace DirectoryMonitorConsole
         /// On success the channel is closed normally. On any failure it is aborted, because Close
         /// can throw again on a faulted channel.
         /// </summary>
-        internal static void ExtractActivator<T>(T communicationObject, Action<T> invoker) where T : ICommunicationObject
+        internal static void Execute<T>(T communicationObject, Action<T> invoker) where T : ICommunicationObject
             {
             if (communicationObject != null)
                 {
@@ -131,20 +131,20 @@ namespace DirectoryMonitorConsole
         /// Returns whatever the query set; this stays at its initial value when no endpoint
         /// answers.
         /// </summary>
-        internal static IEnumerable<MonitoringControlData> bi(string path)
+        internal static IEnumerable<MonitoringControlData> GetMonitorData(string path)
             {
             var query = new ControlServiceQuery();
             query.path = path;
             query.service = ResourceOptionsFileType.idDisposed;
             query.monitorData = DirectoryQueueFileType.idDisposed;
-            ExtractActivator(new ChannelFactory<IMonitoringControlService>(new NetNamedPipeBinding((NetNamedPipeSecurityMode)CommandTreeFileType.ExtractActivator(232))), query.Query);
+            Execute(new ChannelFactory<IMonitoringControlService>(new NetNamedPipeBinding((NetNamedPipeSecurityMode)CommandTreeFileType.ExtractActivator(232))), query.Query);
             return query.monitorData;
             }
 
         [SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters", MessageId = "System.Console.WriteLine(System.String)", Justification = "Colon separator.")]
-        internal static void ExtractActivator(object sender, LogEventArgs eventArgs)
+        internal static void OnLogEvent(object sender, LogEventArgs eventArgs)
             {
-            lock (ToolbarTypeFileType.idDisposed)
+            lock (ToolbarTypeFileType.ConsoleLock)
                 {
                 Console.ResetColor();
                 switch (eventArgs.Level)
@@ -179,7 +179,7 @@ namespace DirectoryMonitorConsole
         /// Turns an enum name, including a combined flags name, into display text by replacing each
         /// known member name.
         /// </summary>
-        internal static string ExtractActivator(MonitoringEventTypes eventType)
+        internal static string ToFriendlyName(MonitoringEventTypes eventType)
             {
             return eventType.ToString()
                 .Replace(((MonitoringEventTypes)CommandTreeFileType.ExtractActivator(264)).ToString(), ToolboxLoaderFileType.ExtractActivator(1431))
@@ -205,15 +205,15 @@ namespace DirectoryMonitorConsole
                 var secondService = factory.CreateChannel(new EndpointAddress(ToolboxLoaderFileType.ExtractActivator(3972) + (MonitoringControlHostType)CommandTreeFileType.ExtractActivator(896) + ToolboxLoaderFileType.ExtractActivator(4049) + this.path));
                 var thirdService = factory.CreateChannel(new EndpointAddress(ToolboxLoaderFileType.ExtractActivator(3972) + (MonitoringControlHostType)CommandTreeFileType.ExtractActivator(920) + ToolboxLoaderFileType.ExtractActivator(4049) + this.path));
 
-                if (ExtractActivator(firstService, (MonitoringControlHostType)CommandTreeFileType.ExtractActivator(932)))
+                if (IsResponsive(firstService, (MonitoringControlHostType)CommandTreeFileType.ExtractActivator(932)))
                     {
                     this.service = firstService;
                     }
-                else if (ExtractActivator(secondService, (MonitoringControlHostType)CommandTreeFileType.ExtractActivator(936)))
+                else if (IsResponsive(secondService, (MonitoringControlHostType)CommandTreeFileType.ExtractActivator(936)))
                     {
                     this.service = secondService;
                     }
-                else if (ExtractActivator(thirdService, (MonitoringControlHostType)CommandTreeFileType.ExtractActivator(940)))
+                else if (IsResponsive(thirdService, (MonitoringControlHostType)CommandTreeFileType.ExtractActivator(940)))
                     {
                     this.service = thirdService;
                     }

@@ -59,7 +59,7 @@ namespace DirectoryMonitorConsole
         /// Loads and starts the watchers, opens the control channel, then starts the timer; any
         /// failure is logged as fatal and rethrown.
         /// </summary>
-        public void GenerateCondition()
+        public void Start()
         {
             Log.Info(BitmapSettings.INITIALIZING);
 
@@ -86,7 +86,7 @@ namespace DirectoryMonitorConsole
         /// Tears down the control host first so front ends stop reaching a manager that is being
         /// disposed.
         /// </summary>
-        public void DetachAddin()
+        public void Stop()
         {
             Log.Info(BitmapSettings.SHUTTING_DOWN);
             try

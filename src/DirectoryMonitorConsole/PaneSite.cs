@@ -20,7 +20,7 @@ namespace DirectoryMonitorConsole
         /// Passes control to the installed service by restarting elevated with the same arguments
         /// and then signalling the service. Returns whether the console should hand over.
         /// </summary>
-        internal static bool DeployForm(string serviceName)
+        internal static bool RequiresElevatedRestart(string serviceName)
         {
             // Skips the executable path, so only the user's arguments are forwarded to the
             // elevated process.
@@ -68,7 +68,7 @@ namespace DirectoryMonitorConsole
         /// Returns the result of Ping. A missing endpoint is logged as a warning and reported as
         /// the stored fallback value instead of throwing.
         /// </summary>
-        internal static bool DeployForm(IMonitoringControlService service, MonitoringControlHostType hostType)
+        internal static bool IsResponsive(IMonitoringControlService service, MonitoringControlHostType hostType)
         {
             if (service != null)
             {
@@ -92,7 +92,7 @@ namespace DirectoryMonitorConsole
         /// faults abort the channel and are swallowed. Any other exception aborts the channel and
         /// is rethrown.
         /// </summary>
-        internal static void DeployForm<TChannel>(TChannel channel, Action<TChannel> action) where TChannel : ICommunicationObject
+        internal static void Execute<TChannel>(TChannel channel, Action<TChannel> action) where TChannel : ICommunicationObject
         {
             if (channel != null)
             {
@@ -123,13 +123,13 @@ namespace DirectoryMonitorConsole
         /// Queries the first reachable control host for this instance over a named pipe. If none
         /// answers, the stored default data is returned.
         /// </summary>
-        internal static IEnumerable<MonitoringControlData> bh(string instanceName)
+        internal static IEnumerable<MonitoringControlData> GetMonitorData(string instanceName)
         {
             ConnectionOptions options = new ConnectionOptions();
             options.instanceName = instanceName;
             options.service = ToolbarScope.fontList;
             options.monitorData = ReferenceFactory.fontList;
-            PaneSite.DeployForm(new ChannelFactory<IMonitoringControlService>(new NetNamedPipeBinding((NetNamedPipeSecurityMode)StoreManager.DeployForm(228))), options.Connect);
+            PaneSite.Execute(new ChannelFactory<IMonitoringControlService>(new NetNamedPipeBinding((NetNamedPipeSecurityMode)StoreManager.DeployForm(228))), options.Connect);
             return options.monitorData;
         }
         /// <summary>
@@ -137,7 +137,7 @@ namespace DirectoryMonitorConsole
         /// shared console lock.
         /// </summary>
         [SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters", MessageId = "System.Console.WriteLine(System.String)", Justification = "Colon separator.")]
-        internal static void DeployForm(object sender, LogEventArgs eventArgs)
+        internal static void OnLogEvent(object sender, LogEventArgs eventArgs)
         {
             bool lockTaken = StoreManager.DeployForm(232) != 0;
             object consoleLock = default;
@@ -182,7 +182,7 @@ namespace DirectoryMonitorConsole
         /// Produces a display name for an event type by replacing the names of five enum values
         /// within its ToString text.
         /// </summary>
-        internal static string DeployForm(MonitoringEventTypes eventType)
+        internal static string ToFriendlyName(MonitoringEventTypes eventType)
         {
             return eventType.ToString().Replace(((MonitoringEventTypes)StoreManager.DeployForm(260)).ToString(), FormResolver.DeployForm(1431)).Replace(((MonitoringEventTypes)StoreManager.DeployForm(264)).ToString(), FormResolver.DeployForm(1434)).Replace(((MonitoringEventTypes)StoreManager.DeployForm(268)).ToString(), FormResolver.DeployForm(1437)).Replace(((MonitoringEventTypes)StoreManager.DeployForm(272)).ToString(), FormResolver.DeployForm(1440)).Replace(((MonitoringEventTypes)StoreManager.DeployForm(276)).ToString(), FormResolver.DeployForm(1443));
         }
@@ -226,15 +226,15 @@ namespace DirectoryMonitorConsole
                 thirdAddress[StoreManager.DeployForm(880)] = FormResolver.DeployForm(4043);
                 thirdAddress[StoreManager.DeployForm(884)] = instanceName;
                 thirdChannel = thirdFactory.CreateChannel(new EndpointAddress(string.Concat(thirdAddress)));
-                if (PaneSite.DeployForm(firstChannel, (MonitoringControlHostType)StoreManager.DeployForm(888)))
+                if (PaneSite.IsResponsive(firstChannel, (MonitoringControlHostType)StoreManager.DeployForm(888)))
                 {
                     this.service = firstChannel;
                 }
-                else if (PaneSite.DeployForm(secondChannel, (MonitoringControlHostType)StoreManager.DeployForm(892)))
+                else if (PaneSite.IsResponsive(secondChannel, (MonitoringControlHostType)StoreManager.DeployForm(892)))
                 {
                     this.service = secondChannel;
                 }
-                else if (PaneSite.DeployForm(thirdChannel, (MonitoringControlHostType)StoreManager.DeployForm(896)))
+                else if (PaneSite.IsResponsive(thirdChannel, (MonitoringControlHostType)StoreManager.DeployForm(896)))
                 {
                     this.service = thirdChannel;
                 }

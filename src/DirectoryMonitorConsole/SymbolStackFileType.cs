@@ -72,7 +72,7 @@ namespace DirectoryMonitorConsole
         /// Order matters here: monitors are loaded before the control host starts, and the timer
         /// starts last, so nothing checks availability before monitors exist.
         /// </summary>
-        public void ExtractActivator()
+        public void Start()
             {
             Log.Info(ToolboxLoaderFileType.ExtractActivator(1));
             var stopWatch = Stopwatch.StartNew();
@@ -103,7 +103,7 @@ namespace DirectoryMonitorConsole
         /// The control host is stopped first so that no remote request reaches the manager while it
         /// is being disposed. The events manager is left for Dispose.
         /// </summary>
-        public void DetachIcon()
+        public void Stop()
             {
             Log.Info(ToolboxLoaderFileType.ExtractActivator(271));
             try
@@ -185,7 +185,7 @@ namespace DirectoryMonitorConsole
 
             // Shared lock with the log writer, so colour changes and writes from different threads
             // do not interleave.
-            lock (ToolbarTypeFileType.idDisposed)
+            lock (ToolbarTypeFileType.ConsoleLock)
                 {
                 Console.ResetColor();
                 var eventType = (int)eventArgs.EventType;

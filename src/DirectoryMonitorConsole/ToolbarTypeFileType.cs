@@ -12,7 +12,7 @@ namespace DirectoryMonitorConsole
 {
     public static class ToolbarTypeFileType
     {
-        internal static readonly object idDisposed = new object();
+        internal static readonly object ConsoleLock = new object();
 
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters", MessageId = "System.Console.WriteLine(System.String)", Justification = "Product name and version, will not be translated.")]

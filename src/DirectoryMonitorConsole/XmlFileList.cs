@@ -21,7 +21,7 @@ namespace DirectoryMonitorConsole
         /// Returns true when this process should not carry on itself: the service was asked to take
         /// over, a stuck service was removed, or an elevated restart was requested.
         /// </summary>
-        internal static bool GenerateCondition(string serviceName)
+        internal static bool RequiresElevatedRestart(string serviceName)
         {
             // Arguments are quoted and re-joined so an elevated restart can repeat the same command
             // line.
@@ -72,7 +72,7 @@ namespace DirectoryMonitorConsole
         /// Pings a control channel; a missing pipe endpoint counts as "not available" rather than
         /// an error.
         /// </summary>
-        internal static bool GenerateCondition(IMonitoringControlService service, MonitoringControlHostType hostType)
+        internal static bool IsResponsive(IMonitoringControlService service, MonitoringControlHostType hostType)
         {
             if (null != service)
             {
@@ -89,7 +89,7 @@ namespace DirectoryMonitorConsole
         }
 
         /// <remarks>http://msdn.microsoft.com/en-us/library/aa355056.aspx</remarks>
-        internal static void GenerateCondition<T> (T communicationObject, Action<T> action)
+        internal static void Execute<T> (T communicationObject, Action<T> action)
             where T : ICommunicationObject
         {
             if (null != communicationObject)
@@ -122,26 +122,26 @@ namespace DirectoryMonitorConsole
         /// <exception cref="EndpointNotFoundException"/>
         /// <exception cref="ArgumentException"/>
         /// <exception cref="FormatException"/>
-        internal static IEnumerable<MonitoringControlData> bh(string instanceName)
+        internal static IEnumerable<MonitoringControlData> GetMonitorData(string instanceName)
         {
             IMonitoringControlService service = null;
             IEnumerable<MonitoringControlData> data = null;
 
-            GenerateCondition(new ChannelFactory<IMonitoringControlService>(new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)), factory =>
+            Execute(new ChannelFactory<IMonitoringControlService>(new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)), factory =>
             {
                 var serviceChannel = factory.CreateChannel(new EndpointAddress(string.Concat("net.pipe://localhost/DirectoryMonitorChannel/", MonitoringControlHostType.Service, "/", instanceName)));
                 var consoleChannel = factory.CreateChannel(new EndpointAddress(string.Concat("net.pipe://localhost/DirectoryMonitorChannel/", MonitoringControlHostType.Console, "/", instanceName)));
                 var guiChannel = factory.CreateChannel(new EndpointAddress(string.Concat("net.pipe://localhost/DirectoryMonitorChannel/", MonitoringControlHostType.Gui, "/", instanceName)));
 
-                if (GenerateCondition(serviceChannel, MonitoringControlHostType.Service))
+                if (IsResponsive(serviceChannel, MonitoringControlHostType.Service))
                 {
                     service = serviceChannel;
                 }
-                else if (GenerateCondition(consoleChannel, MonitoringControlHostType.Console))
+                else if (IsResponsive(consoleChannel, MonitoringControlHostType.Console))
                 {
                     service = consoleChannel;
                 }
-                else if (GenerateCondition(guiChannel, MonitoringControlHostType.Gui))
+                else if (IsResponsive(guiChannel, MonitoringControlHostType.Gui))
                 {
                     service = guiChannel;
                 }
@@ -156,7 +156,7 @@ namespace DirectoryMonitorConsole
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters", MessageId = "System.Console.WriteLine(System.String)",
             Justification = "Colon separator.")]
-        internal static void GenerateCondition(object sender, LogEventArgs e)
+        internal static void OnLogEvent(object sender, LogEventArgs e)
         {
             lock (TemplateLayout.timerInitialized)
             {
@@ -193,7 +193,7 @@ namespace DirectoryMonitorConsole
         }
 
         /// <remarks>For ToStrings.</remarks>
-        internal static string GenerateCondition(MonitoringEventTypes eventTypes)
+        internal static string ToFriendlyName(MonitoringEventTypes eventTypes)
         {
             return eventTypes.ToString()
                       .Replace(MonitoringEventTypes.Error.ToString(), "X")
