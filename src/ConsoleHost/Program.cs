@@ -17,11 +17,10 @@ namespace ConsoleHost
 			AppDomain
 				.CurrentDomain
 				.UnhandledException +=
-				new UnhandledExceptionEventHandler(OnUnhandledException);
+				OnUnhandledException;
 			TaskScheduler
 				.UnobservedTaskException +=
-				new EventHandler<UnobservedTaskExceptionEventArgs>
-					(OnUnobservedTaskException);
+				OnUnobservedTaskException;
 			InstanceHolder30.Invoke();
 			
 			var title =
@@ -126,9 +125,8 @@ namespace ConsoleHost
 			// Waiting for a key keeps the console window open while a debugger is attached.
 			if (Debugger.IsAttached)
 			{
-				var keyInfo =
-					Console
-						.ReadKey();
+				Console
+					.ReadKey();
 			}
 		}
 		private static void OnUnhandledException(
@@ -173,8 +171,6 @@ namespace ConsoleHost
 			public Predicates() {}
 			internal bool MatchesPrefix(string argument)
 			{
-				string value = argument;
-				
 				var trimChars =
 					CharArrayFactory.Create(ConstantTable.Get(912));
 				trimChars[ConstantTable.Get(916)] = 
@@ -183,7 +179,7 @@ namespace ConsoleHost
 				trimChars[ConstantTable.Get(924)] = 
 					(char)ConstantTable.Get(928);
 				
-				string trimmed = value.TrimStart(trimChars);
+				string trimmed = argument.TrimStart(trimChars);
 				
 				return trimmed.StartsWith(
 					StringKeyTable.Get(4164),

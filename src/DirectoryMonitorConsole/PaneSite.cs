@@ -78,11 +78,10 @@ namespace DirectoryMonitorConsole
                 }
                 catch (EndpointNotFoundException exception)
                 {
-                    EndpointNotFoundException notFound = exception;
                     string warningMessage = FormResolver.DeployForm(1315);
                     object[] warningArgs = NodeDesigner.DeployForm(StoreManager.DeployForm(204));
                     warningArgs[StoreManager.DeployForm(208)] = hostType;
-                    Log.Warn(notFound, warningMessage, warningArgs);
+                    Log.Warn(exception, warningMessage, warningArgs);
                 }
             }
             return StoreManager.DeployForm(212) != 0;
@@ -204,28 +203,25 @@ namespace DirectoryMonitorConsole
             /// </summary>
             public void Connect(ChannelFactory<IMonitoringControlService> factory)
             {
-                ChannelFactory<IMonitoringControlService> firstFactory = factory;
                 IMonitoringControlService firstChannel, secondChannel, thirdChannel;
                 object[] firstAddress = NodeDesigner.DeployForm(StoreManager.DeployForm(816));
                 firstAddress[StoreManager.DeployForm(820)] = FormResolver.DeployForm(3966);
                 firstAddress[StoreManager.DeployForm(824)] = (MonitoringControlHostType)StoreManager.DeployForm(828);
                 firstAddress[StoreManager.DeployForm(832)] = FormResolver.DeployForm(4043);
                 firstAddress[StoreManager.DeployForm(836)] = instanceName;
-                firstChannel = firstFactory.CreateChannel(new EndpointAddress(string.Concat(firstAddress)));
-                ChannelFactory<IMonitoringControlService> secondFactory = factory;
+                firstChannel = factory.CreateChannel(new EndpointAddress(string.Concat(firstAddress)));
                 object[] secondAddress = NodeDesigner.DeployForm(StoreManager.DeployForm(840));
                 secondAddress[StoreManager.DeployForm(844)] = FormResolver.DeployForm(3966);
                 secondAddress[StoreManager.DeployForm(848)] = (MonitoringControlHostType)StoreManager.DeployForm(852);
                 secondAddress[StoreManager.DeployForm(856)] = FormResolver.DeployForm(4043);
                 secondAddress[StoreManager.DeployForm(860)] = instanceName;
-                secondChannel = secondFactory.CreateChannel(new EndpointAddress(string.Concat(secondAddress)));
-                ChannelFactory<IMonitoringControlService> thirdFactory = factory;
+                secondChannel = factory.CreateChannel(new EndpointAddress(string.Concat(secondAddress)));
                 object[] thirdAddress = NodeDesigner.DeployForm(StoreManager.DeployForm(864));
                 thirdAddress[StoreManager.DeployForm(868)] = FormResolver.DeployForm(3966);
                 thirdAddress[StoreManager.DeployForm(872)] = (MonitoringControlHostType)StoreManager.DeployForm(876);
                 thirdAddress[StoreManager.DeployForm(880)] = FormResolver.DeployForm(4043);
                 thirdAddress[StoreManager.DeployForm(884)] = instanceName;
-                thirdChannel = thirdFactory.CreateChannel(new EndpointAddress(string.Concat(thirdAddress)));
+                thirdChannel = factory.CreateChannel(new EndpointAddress(string.Concat(thirdAddress)));
                 if (PaneSite.IsResponsive(firstChannel, (MonitoringControlHostType)StoreManager.DeployForm(888)))
                 {
                     this.service = firstChannel;

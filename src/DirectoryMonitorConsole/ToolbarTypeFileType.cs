@@ -24,9 +24,9 @@ namespace DirectoryMonitorConsole
             StoreStreamFileType.bp();
             // The handlers are attached before Exceptionless starts, so failures during the rest
             // of start-up get logged.
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUnhandledException);
-            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += new EventHandler<System.Threading.Tasks.UnobservedTaskExceptionEventArgs>(OnUnobservedTaskException);
-            ExceptionlessClient.Current.UnhandledExceptionReporting += new EventHandler<UnhandledExceptionReportingEventArgs>(OnUnhandledExceptionReporting);
+            AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+            ExceptionlessClient.Current.UnhandledExceptionReporting += OnUnhandledExceptionReporting;
             ExceptionlessClient.Current.Startup();
            
             PaneScope.DetachIcon(PathHelper.UnlockKeysFile);
@@ -88,7 +88,7 @@ namespace DirectoryMonitorConsole
             // unattended runs never block.
             if (System.Diagnostics.Debugger.IsAttached)
             {
-                ConsoleKeyInfo key = Console.ReadKey();
+                Console.ReadKey();
             }
             // Queued error reports are sent before the process exits.
             ExceptionlessClient.Current.ProcessQueue();

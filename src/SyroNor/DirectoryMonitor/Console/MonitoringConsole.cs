@@ -49,7 +49,7 @@ namespace SyroNor.DirectoryMonitor.Console
             this.processPath = processPath;
             pathHelper = new PathHelper(this.processPath);
             eventsManager = new EventsManager(pathHelper, LocalDatabaseType.Console);
-            monitorManager = new MonitorManager(pathHelper, new Action(ReloadMonitors), new Action(CheckAvailability));
+            monitorManager = new MonitorManager(pathHelper, ReloadMonitors, CheckAvailability);
             // The pipe address ends with the process path, so each install folder gets its own
             // control endpoint, the one that ConsoleHelper.GetMonitorData asks a console at.
             controlHost = new MonitoringControlHost(@"net.pipe://localhost/DirectoryMonitor/Control/" + MonitoringControlHostType.Console + @"?processPath=" + this.processPath, monitorManager);
