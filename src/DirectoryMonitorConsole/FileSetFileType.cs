@@ -149,22 +149,22 @@ namespace DirectoryMonitorConsole
                 Console.ResetColor();
                 switch (eventArgs.Level)
                     {
-                    case (LogLevel)4:
+                    case LogLevel.Error:
                         Console.ForegroundColor = (ConsoleColor)CommandTreeFileType.ExtractActivator(240);
                         break;
-                    case (LogLevel)3:
+                    case LogLevel.Warn:
                         Console.ForegroundColor = (ConsoleColor)CommandTreeFileType.ExtractActivator(244);
                         break;
-                    case (LogLevel)2:
+                    case LogLevel.Info:
                         Console.ForegroundColor = (ConsoleColor)CommandTreeFileType.ExtractActivator(248);
                         break;
-                    case (LogLevel)5:
+                    case LogLevel.Fatal:
                         Console.ForegroundColor = (ConsoleColor)CommandTreeFileType.ExtractActivator(252);
                         break;
-                    case (LogLevel)1:
+                    case LogLevel.Debug:
                         Console.ForegroundColor = (ConsoleColor)CommandTreeFileType.ExtractActivator(256);
                         break;
-                    case (LogLevel)0:
+                    case LogLevel.Verbose:
                         Console.ForegroundColor = (ConsoleColor)CommandTreeFileType.ExtractActivator(260);
                         break;
                     }
