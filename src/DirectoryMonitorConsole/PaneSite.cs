@@ -124,12 +124,12 @@ namespace DirectoryMonitorConsole
         /// </summary>
         internal static IEnumerable<MonitoringControlData> GetMonitorData(string instanceName)
         {
-            ConnectionOptions options = new ConnectionOptions();
-            options.instanceName = instanceName;
-            options.service = ToolbarScope.fontList;
-            options.monitorData = ReferenceFactory.fontList;
-            PaneSite.Execute(new ChannelFactory<IMonitoringControlService>(new NetNamedPipeBinding((NetNamedPipeSecurityMode)StoreManager.DeployForm(228))), options.Connect);
-            return options.monitorData;
+            ControlServiceQuery query = new ControlServiceQuery();
+            query.instanceName = instanceName;
+            query.service = ToolbarScope.fontList;
+            query.monitorData = ReferenceFactory.fontList;
+            PaneSite.Execute(new ChannelFactory<IMonitoringControlService>(new NetNamedPipeBinding((NetNamedPipeSecurityMode)StoreManager.DeployForm(228))), query.Query);
+            return query.monitorData;
         }
         /// <summary>
         /// Writes a log line as an upper-case coloured level followed by the message, all under the
@@ -189,19 +189,19 @@ namespace DirectoryMonitorConsole
         /// Holds the state for one connection attempt: the chosen service, the data it returned and
         /// the instance name.
         /// </summary>
-        private sealed class ConnectionOptions
+        private sealed class ControlServiceQuery
         {
             public IMonitoringControlService service;
             public IEnumerable<MonitoringControlData> monitorData;
             public string instanceName;
-            public ConnectionOptions()
+            public ControlServiceQuery()
             {
             }
             /// <summary>
             /// Builds one pipe address for each of the three host types, all sharing the same
             /// prefix and instance suffix, and uses the first one that answers a ping.
             /// </summary>
-            public void Connect(ChannelFactory<IMonitoringControlService> factory)
+            public void Query(ChannelFactory<IMonitoringControlService> factory)
             {
                 IMonitoringControlService firstChannel, secondChannel, thirdChannel;
                 object[] firstAddress = NodeDesigner.DeployForm(StoreManager.DeployForm(816));
