@@ -56,7 +56,7 @@ namespace DirectoryMonitorConsole
             }
             monitorManager = new MonitorManager(helper, changedAction, availabilityRequested);
             // The control endpoint is created here, but it only listens once StartControlHost is
-            // called in DeployForm.
+            // called in Start.
             controlHost = new MonitoringControlHost(ToolboxCollection.DeployForm(FormResolver.DeployForm(889), this.instanceName), monitorManager);
             availabilityTimer.Elapsed+=new ElapsedEventHandler(OnTimerElapsed);
         }
