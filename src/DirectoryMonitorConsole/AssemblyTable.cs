@@ -42,19 +42,17 @@ namespace DirectoryMonitorConsole
             this.instanceName = instanceName;
             pathHelper = new PathHelper(this.instanceName);
             eventsManager = new EventsManager(pathHelper);
-            PathHelper helper = pathHelper;
             // The handlers passed to MonitorManager fall back to this instance's own callbacks
             // when the shared fields hold nothing.
             if (monitorsChanged == null)
             {
-                monitorsChanged = new System.Action(OnMonitorsChanged);
+                monitorsChanged = OnMonitorsChanged;
             }
-            System.Action changedAction = monitorsChanged;
             if (availabilityRequested == null)
             {
-                availabilityRequested = new System.Action(OnAvailabilityRequested);
+                availabilityRequested = OnAvailabilityRequested;
             }
-            monitorManager = new MonitorManager(helper, changedAction, availabilityRequested);
+            monitorManager = new MonitorManager(pathHelper, monitorsChanged, availabilityRequested);
             // The control endpoint is created here, but it only listens once StartControlHost is
             // called in Start.
             controlHost = new MonitoringControlHost(ToolboxCollection.DeployForm(FormResolver.DeployForm(889), this.instanceName), monitorManager);
